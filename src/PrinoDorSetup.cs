@@ -9,8 +9,7 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
-class PrinoDorSetup : Form {
-    private const string PayloadHash = "40CF4CDF7221D1623526DB1E5828E6B9C901DA449399ADD8E3612990C661C02D";
+partial class PrinoDorSetup : Form {
     private static readonly string[] Allowed = new string[] {"node.exe","Node-LICENSE.txt","settings.json","connector.html","connector-setup.ps1","connector-chain.ps1","prinodor-connector.cjs","prinodor-play.cjs","Play PrinoDor.vbs","install-prinodor-shortcut.cjs","prinodor-setup-driver.cjs"};
     private Label status;
     private ProgressBar progress;

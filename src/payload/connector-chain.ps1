@@ -1,0 +1,1 @@
+# Stands in for the PrinoDor connector's chain script, which is not in this repository.

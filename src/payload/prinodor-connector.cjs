@@ -1,0 +1,1 @@
+// Stands in for the PrinoDor connector itself, which is not in this repository.

@@ -1,0 +1,1 @@
+// Stands in for the PrinoDor connector's play script, which is not in this repository.
