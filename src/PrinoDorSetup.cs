@@ -13,8 +13,8 @@ partial class PrinoDorSetup : Form {
     private static readonly string[] Allowed = new string[] {"node.exe","Node-LICENSE.txt","settings.json","connector.html","connector-setup.ps1","connector-chain.ps1","prinodor-connector.cjs","prinodor-play.cjs","Play PrinoDor.vbs","install-prinodor-shortcut.cjs","prinodor-setup-driver.cjs"};
     private Label status;
     private ProgressBar progress;
-    private Button play;
-    private Button account;
+    private Button playButton;
+    private Button accountButton;
     private bool running;
     private string staging;
 
@@ -33,18 +33,18 @@ partial class PrinoDorSetup : Form {
         Controls.Add(status);
         progress = new ProgressBar{Location=new Point(28,151), Size=new Size(450,12), Style=ProgressBarStyle.Marquee};
         Controls.Add(progress);
-        account = new Button{Text="Create account", Location=new Point(28,195), Size=new Size(145,38), Enabled=false};
-        account.Click += delegate { Process.Start("https://login.example/index.html"); };
-        Controls.Add(account);
-        play = new Button{Text="Play PrinoDor", Location=new Point(190,195), Size=new Size(145,38), Enabled=false};
-        play.Click += delegate {
+        accountButton = new Button{Text="Create account", Location=new Point(28,195), Size=new Size(145,38), Enabled=false};
+        accountButton.Click += delegate { Process.Start("https://login.example/index.html"); };
+        Controls.Add(accountButton);
+        playButton = new Button{Text="Play PrinoDor", Location=new Point(190,195), Size=new Size(145,38), Enabled=false};
+        playButton.Click += delegate {
             Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "wscript.exe"),
                 "\"" + Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PrinoDorConnector", "launcher", "Play PrinoDor.vbs") + "\"") {
                 UseShellExecute = false, CreateNoWindow = true
             });
             Close();
         };
-        Controls.Add(play);
+        Controls.Add(playButton);
         Button closeButton = new Button{Text="Close", Location=new Point(353,195), Size=new Size(125,38)};
         closeButton.Click += delegate { Close(); };
         Controls.Add(closeButton);
@@ -135,7 +135,7 @@ partial class PrinoDorSetup : Form {
                 if (process.ExitCode != 0) { throw new Exception(error ?? "Setup could not finish. Close the game and any old helper, then try again."); }
             }
             status.Text = "You're ready! Create a PrinoDor account if you need one, then use your PrinoDor desktop icon.";
-            play.Enabled = true; account.Enabled = true;
+            playButton.Enabled = true; accountButton.Enabled = true;
         } catch (Exception error) {
             status.Text = error.Message;
         } finally {
