@@ -139,7 +139,7 @@ partial class PrinoDorSetup : Form {
         } catch (Exception error) {
             status.Text = error.Message;
         } finally {
-            running = false; progress.Style = ProgressBarStyle.Blocks; progress.Value = 100;
+            running = false; progress.Style = ProgressBarStyle.Blocks; progress.Value = progress.Maximum;
             // If Extract threw, staging is still null and Cleanup returns at once. Cleanup errors
             // are ignored so the result stays on screen.
             try { Cleanup(staging); } catch { }
