@@ -96,10 +96,9 @@ partial class PrinoDorSetup : Form {
         if (folder == null) { return; }
         string trustedRoot = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PrinoDorConnector", "setup")) + Path.DirectorySeparatorChar;
         string fullFolder = Path.GetFullPath(folder);
-        Guid sessionId;
         // Deletion only happens under the setup root and in a folder named as a 32-digit GUID. Any
         // other path is left alone.
-        if (!fullFolder.StartsWith(trustedRoot, StringComparison.OrdinalIgnoreCase) || !Guid.TryParseExact(Path.GetFileName(fullFolder), "N", out sessionId)) { return; }
+        if (!fullFolder.StartsWith(trustedRoot, StringComparison.OrdinalIgnoreCase) || !Guid.TryParseExact(Path.GetFileName(fullFolder), "N", out _)) { return; }
         foreach (string name in Allowed) {
             string path = Path.Combine(fullFolder, name);
             if (File.Exists(path)) { File.Delete(path); }
